@@ -5,6 +5,8 @@ using Newtonsoft.Json.Linq;
 
 namespace POECrafting.Core
 {
+    public enum ArmourArchetype { Balanced, Agile, Defensive, Magical }
+
     /// <summary>
     /// Armour is sorted into mutually exclusive archetypes by its base prefab.
     /// Movement speed belongs only to legs, and agility / defence / magic
