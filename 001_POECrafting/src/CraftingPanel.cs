@@ -10,18 +10,18 @@ namespace POECrafting;
 internal sealed class CraftingPanel
 {
     private readonly Plugin plugin;
-    private readonly Random random = new();
+    private readonly System.Random random = new();
     private bool requiresTable = true;
     private ItemDrop.ItemData target;
     private static readonly Currency[] MenuOrder = {
-        Currency.TransformationOrb, Currency.AugmentationOrb, Currency.FortificationOrb,
-        Currency.MagicOil, Currency.MagicEssence,
-        Currency.RefinementSupport, Currency.GuardianSupport, Currency.BlessingOrb,
-        Currency.AlchemyOrb, Currency.ExperimentalVaalOrb,
-        Currency.ShardCrafting,
-        Currency.AugmentationEssence, Currency.FortificationEssence, Currency.RefinementEssence,
-        Currency.GreaterAugmentationEssence, Currency.GreaterFortificationEssence, Currency.GreaterRefinementEssence,
-        Currency.PerfectAugmentationEssence, Currency.PerfectFortificationEssence, Currency.PerfectRefinementEssence
+        Currency.Transmutation, Currency.Augmentation, Currency.Regal,
+        Currency.Exalted, Currency.PerfectExalted,
+        Currency.Chaos, Currency.Divine, Currency.Annulment,
+        Currency.Alchemy, Currency.Vaal,
+        Currency.GemcuttersPrism,
+        Currency.Physical, Currency.Body, Currency.Caster,
+        Currency.GreaterPhysical, Currency.GreaterBody, Currency.GreaterCaster,
+        Currency.PerfectPhysical, Currency.PerfectBody, Currency.PerfectCaster
     };
     private Currency currency;
     private string confirmationJson = "";
@@ -335,11 +335,11 @@ internal sealed class CraftingPanel
         SetHoverViewport(width, messageHeight); currencyScroll = GUILayout.BeginScrollView(currencyScroll);
         foreach (Currency choice in MenuOrder)
         {
-            if (choice == Currency.TransformationOrb) GUILayout.Label("Orbs", smallLabel);
-            if (choice == Currency.AugmentationEssence) GUILayout.Label("Essences · Magic tier", smallLabel);
-            if (choice == Currency.ShardCrafting) GUILayout.Label("Shard crafting", smallLabel);
-            if (choice == Currency.GreaterAugmentationEssence) GUILayout.Label("Greater essences · Legendary tier", smallLabel);
-            if (choice == Currency.PerfectAugmentationEssence) GUILayout.Label("Perfect essences · Mythic tier", smallLabel);
+            if (choice == Currency.Transmutation) GUILayout.Label("Orbs", smallLabel);
+            if (choice == Currency.Physical) GUILayout.Label("Essences · Magic tier", smallLabel);
+            if (choice == Currency.GemcuttersPrism) GUILayout.Label("Shard crafting", smallLabel);
+            if (choice == Currency.GreaterPhysical) GUILayout.Label("Greater essences · Legendary tier", smallLabel);
+            if (choice == Currency.PerfectPhysical) GUILayout.Label("Perfect essences · Mythic tier", smallLabel);
             counts.TryGetValue(choice, out int owned); availability.TryGetValue(choice, out string unavailable);
             bool selected = currencySelected && currency == choice;
             string currencyTooltip = CurrencyItems.Description(choice);
@@ -347,7 +347,7 @@ internal sealed class CraftingPanel
                 currencyTooltip = "Selected equipment: " + EssenceRules.EffectLabel(SlotEffect(choice, target)) +
                     "\n\n" + currencyTooltip;
             currencyTooltip += "\nMinimum drop tier: " + CurrencyDropRules.MinimumQualityName(choice) + ".";
-            if (choice is Currency.MagicOil or Currency.MagicEssence)
+            if (choice is Currency.Exalted or Currency.PerfectExalted)
                 if (selectedMagic != null) currencyTooltip += "\nSelected item limit: " + plugin.Bridge.MaximumEffects((int)selectedMagic["Rarity"]) + " effects.";
             if (unavailable != null) currencyTooltip += "\n\n" + unavailable;
             GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(CurrencyItems.Prefab(choice)) : null;
@@ -381,7 +381,7 @@ internal sealed class CraftingPanel
         string blocked = uiError != "" ? uiError : target == null ? "Select an item." : !currencySelected ? "Select a currency." : availability[currency];
         GUILayout.BeginArea(new Rect(14, window.height - footerHeight - 12, window.width - 28, footerHeight));
         string status = target != null && currencySelected ? blocked ?? "Uses one " + CurrencyItems.Name(currency) + "." : "";
-        if (currencySelected && currency == Currency.ExperimentalVaalOrb) status = "<color=#e8b85c>Permanent corruption</color> · " + status;
+        if (currencySelected && currency == Currency.Vaal) status = "<color=#e8b85c>Permanent corruption</color> · " + status;
         GUILayout.Label(status, GUILayout.Height(Math.Max(18, footerHeight - 42)));
         // Enchant stays disabled while any reason blocks. GUI.enabled is re-enabled for the
         // controls drawn after it.
@@ -519,9 +519,9 @@ internal sealed class CraftingPanel
                 ArmourArchetype kind = plugin.Bridge.ArmourType(target);
                 selectedSummary += $" · {kind} armour";
                 selectedDetails += "\n" + kind switch {
-                    ArmourArchetype.EnergyShield => "Favours eitr and casting-cost bonuses.",
-                    ArmourArchetype.Armour => "Favours armour and protection bonuses.",
-                    ArmourArchetype.Evasion => "Favours stamina and movement-cost bonuses.",
+                    ArmourArchetype.Magical => "Favours eitr and casting-cost bonuses.",
+                    ArmourArchetype.Defensive => "Favours armour and protection bonuses.",
+                    ArmourArchetype.Agile => "Favours stamina and movement-cost bonuses.",
                     _ => "Neutral effect weighting."
                 };
                 if (target.m_shared.m_itemType.ToString() == "Legs")
@@ -556,12 +556,12 @@ internal sealed class CraftingPanel
         if (CorruptionGuard.NativeUiVisible() || InventoryGui.IsVisible()) return "Close other crafting windows.";
         if (!plugin.Bridge.Call<bool>("CanBeMagicItem", target) || plugin.Bridge.Call<bool>("IsUnidentified", target))
             return "This equipment is not eligible, or must be identified first.";
-        if (selected == Currency.ExperimentalVaalOrb && (!plugin.EnableVaal.Value || !plugin.Guard.Ready))
+        if (selected == Currency.Vaal && (!plugin.EnableVaal.Value || !plugin.Guard.Ready))
             return "Experimental Vaal crafting is disabled. See the project playtest guide.";
         if (EssenceRules.IsSlot(selected) && SlotEffect(selected, target) == null)
             return "This essence does not suit this equipment.";
         Newtonsoft.Json.Linq.JObject magic = plugin.Bridge.Read(target);
-        if (selected == Currency.AlchemyOrb && magic != null && CraftingEngine.HasHistory(magic))
+        if (selected == Currency.Alchemy && magic != null && CraftingEngine.HasHistory(magic))
             return "Alchemy requires a base without augment or temper history.";
         string blocked = plugin.Bridge.Engine(target, random)
             .Validate(magic, CorruptionGuard.IsCorrupted(target), selected, GuaranteedEffect(selected, target));

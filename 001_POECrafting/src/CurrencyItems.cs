@@ -31,10 +31,10 @@ namespace POECrafting
             // Alteration".
             return EssenceRules.IsSlot(currency) ? EssenceRules.Prefix(currency) + EssenceRules.Base(currency) + " Essence"
                 : IsEssence(currency) ? EssenceRules.Prefix(currency) + "Essence of " + EssenceRules.Base(currency)
-                : currency == Currency.Regal ? "Regal Orb" : currency == Currency.Exalt ? "Exalted Orb"
+                : currency == Currency.Regal ? "Regal Orb" : currency == Currency.Exalted ? "Exalted Orb"
                 : currency == Currency.Chaos ? "Chaos Orb" : currency == Currency.Divine ? "Divine Orb"
-                : currency == Currency.Vaal ? "Vaal Orb" : currency == Currency.Prism ? "Gemcutter's Prism"
-                : currency == Currency.PerfectExalt ? "Perfect Exalted Orb" : "Orb of " + currency;
+                : currency == Currency.Vaal ? "Vaal Orb" : currency == Currency.GemcuttersPrism ? "Gemcutter's Prism"
+                : currency == Currency.PerfectExalted ? "Perfect Exalted Orb" : "Orb of " + currency;
         }
 
         internal static string Description(Currency currency)
@@ -46,22 +46,22 @@ namespace POECrafting
             if (EssenceRules.IsSlot(currency)) return SlotDescription(currency);
             switch (currency)
             {
-                case Currency.Alteration: return "Ordinary equipment becomes Magic with one random effect.";
-                case Currency.Augment: return "Add one random effect to Magic equipment. Limit: two effects.";
+                case Currency.Transmutation: return "Ordinary equipment becomes Magic with one random effect.";
+                case Currency.Augmentation: return "Add one random effect to Magic equipment. Limit: two effects.";
                 case Currency.Regal: return "Upgrade Magic equipment to Rare, keeping its rolls and adding one effect.";
-                case Currency.Exalt: return "Add one random eligible effect to Magic through Legendary equipment. Full Rare/Epic gear upgrades to the next tier with room, up to Legendary. Magic stays Magic. Mythic and Ancient require Perfect Exalted. Existing effects and sockets stay.";
-                case Currency.PerfectExalt: return "Add one random eligible effect. If this rarity is full, upgrade to the next rarity with room, up to Ancient. Uses Epic Loot's live effect limits. Existing effects and sockets stay.";
+                case Currency.Exalted: return "Add one random eligible effect to Magic through Legendary equipment. Full Rare/Epic gear upgrades to the next tier with room, up to Legendary. Magic stays Magic. Mythic and Ancient require Perfect Exalted. Existing effects and sockets stay.";
+                case Currency.PerfectExalted: return "Add one random eligible effect. If this rarity is full, upgrade to the next rarity with room, up to Ancient. Uses Epic Loot's live effect limits. Existing effects and sockets stay.";
                 case Currency.Chaos: return "Replace one random eligible effect on enchanted equipment of any rarity. Other effects, rarity and sockets stay. Protected effects are preserved.";
                 case Currency.Divine: return "Reroll eligible, untempered numerical effects on enchanted equipment of any rarity. Rolls can improve or worsen. Rarity, sockets and protected effects stay.";
-                case Currency.Annul: return "Remove one random eligible effect on enchanted equipment of any rarity, including augmented gear. Costs only one orb. This can remove an effect you wanted to keep. Protected effects stay.";
-                case Currency.Scour: return "Create Rare equipment with four random effects. Existing effects are replaced; used augment/temper bases are protected.";
+                case Currency.Annulment: return "Remove one random eligible effect on enchanted equipment of any rarity, including augmented gear. Costs only one orb. This can remove an effect you wanted to keep. Protected effects stay.";
+                case Currency.Alchemy: return "Create Rare equipment with four random effects. Existing effects are replaced; used augment/temper bases are protected.";
                 case Currency.Vaal: return "Permanently corrupt equipment of any rarity: no change, an extra effect, value rerolls, or replacement effects. Ordinary gear gains Magic quality only if an effect is added. It cannot be enchanted again. No destruction outcome in this prototype.";
-                case Currency.Armorer: return "Upgrade Magic equipment to Rare, adding guaranteed physical damage on eligible weapons.";
-                case Currency.Blacksmith: return "Upgrade Magic equipment to Rare, adding guaranteed armour or shield block power.";
-                case Currency.Haggler: return "Upgrade Magic equipment to Rare, adding guaranteed maximum health.";
-                case Currency.Merchant: return "Upgrade Magic equipment to Rare, adding guaranteed maximum stamina.";
-                case Currency.Witchcraft: return "Upgrade Magic equipment to Rare, adding guaranteed maximum eitr on eligible equipment.";
-                case Currency.Prism: return "Add one Epic Loot shard slot to equipment of any rarity, up to three slots. Existing shards and effects are preserved. Ordinary gear becomes Magic with no random effects. Corrupted gear cannot gain slots.";
+                case Currency.Battle: return "Upgrade Magic equipment to Rare, adding guaranteed physical damage on eligible weapons.";
+                case Currency.Guard: return "Upgrade Magic equipment to Rare, adding guaranteed armour or shield block power.";
+                case Currency.Vitality: return "Upgrade Magic equipment to Rare, adding guaranteed maximum health.";
+                case Currency.Vigor: return "Upgrade Magic equipment to Rare, adding guaranteed maximum stamina.";
+                case Currency.Sorcery: return "Upgrade Magic equipment to Rare, adding guaranteed maximum eitr on eligible equipment.";
+                case Currency.GemcuttersPrism: return "Add one Epic Loot shard slot to equipment of any rarity, up to three slots. Existing shards and effects are preserved. Ordinary gear becomes Magic with no random effects. Corrupted gear cannot gain slots.";
                 // Any other currency must have a case here. Register calls this for every enum
                 // value, so a missing case throws at startup.
                 default: throw new ArgumentOutOfRangeException("currency");
@@ -108,7 +108,7 @@ namespace POECrafting
                     Icon = CurrencyIcons.Load(currency)
                 };
                 CustomItem item = new CustomItem(Prefab(currency),
-                    IsEssence(currency) || currency == Currency.Prism ? "Crystal" : "AmberPearl", config);
+                    IsEssence(currency) || currency == Currency.GemcuttersPrism ? "Crystal" : "AmberPearl", config);
                 item.ItemPrefab.AddComponent<CurrencyGlow>().Currency = currency;
                 ItemDrop.ItemData itemData = item.ItemPrefab.GetComponent<ItemDrop>().m_itemData;
                 // A per-currency ammo type, also passed into the sacrifice definition sent to Epic
@@ -131,25 +131,25 @@ namespace POECrafting
             // Divine, Vaal, Perfect Exalted and tier-2 essences cost 10 of each; all others cost
             // 3. Example: Chaos needs 3 dust, 3 essence and 2 Obsidian.
             int amount = currency == Currency.Divine || currency == Currency.Vaal
-                || currency == Currency.PerfectExalt || EssenceRules.Tier(currency) == 2 ? 10 : 3;
+                || currency == Currency.PerfectExalted || EssenceRules.Tier(currency) == 2 ? 10 : 3;
             System.Collections.Generic.List<RequirementConfig> requirements = new System.Collections.Generic.List<RequirementConfig>{
                 new RequirementConfig(dust, amount, 0, true), new RequirementConfig(essence, amount, 0, true) };
             // Keyed on the base, so every tier of an essence shares the same extra material. A
             // base with no case needs only dust and essence.
             switch (EssenceRules.Base(currency)) {
             case Currency.Regal: requirements.Add(new RequirementConfig("Bronze", 1,0,true)); break;
-            case Currency.Exalt: case Currency.Scour: case Currency.PerfectExalt: requirements.Add(new RequirementConfig("Iron", 1,0,true)); break;
-            case Currency.Chaos: case Currency.Annul: requirements.Add(new RequirementConfig("Obsidian", 2,0,true)); break;
+            case Currency.Exalted: case Currency.Alchemy: case Currency.PerfectExalted: requirements.Add(new RequirementConfig("Iron", 1,0,true)); break;
+            case Currency.Chaos: case Currency.Annulment: requirements.Add(new RequirementConfig("Obsidian", 2,0,true)); break;
             case Currency.Divine: requirements.Add(new RequirementConfig("Silver", 2, 0, true)); break;
             case Currency.Vaal: requirements.Add(new RequirementConfig("BlackMetal", 2, 0, true)); break;
-            case Currency.Armorer: requirements.Add(new RequirementConfig("Iron", 1, 0, true)); break;
-            case Currency.Blacksmith: requirements.Add(new RequirementConfig("Bronze", 1, 0, true)); break;
-            case Currency.Haggler: requirements.Add(new RequirementConfig("Bloodbag", 2, 0, true)); break;
-            case Currency.Merchant: requirements.Add(new RequirementConfig("Honey", 4, 0, true)); break;
-            case Currency.Witchcraft: requirements.Add(new RequirementConfig("Eitr", 1, 0, true)); break;
+            case Currency.Battle: requirements.Add(new RequirementConfig("Iron", 1, 0, true)); break;
+            case Currency.Guard: requirements.Add(new RequirementConfig("Bronze", 1, 0, true)); break;
+            case Currency.Vitality: requirements.Add(new RequirementConfig("Bloodbag", 2, 0, true)); break;
+            case Currency.Vigor: requirements.Add(new RequirementConfig("Honey", 4, 0, true)); break;
+            case Currency.Sorcery: requirements.Add(new RequirementConfig("Eitr", 1, 0, true)); break;
             case Currency.Physical: requirements.Add(new RequirementConfig("Honey", 4, 0, true)); break;
             case Currency.Body: requirements.Add(new RequirementConfig("Bronze", 1, 0, true)); break;
             case Currency.Caster: requirements.Add(new RequirementConfig("Eitr", 1, 0, true)); break;
-            case Currency.Prism: requirements.Add(new RequirementConfig("Crystal", 1, 0, true)); break; } return requirements.ToArray(); }
+            case Currency.GemcuttersPrism: requirements.Add(new RequirementConfig("Crystal", 1, 0, true)); break; } return requirements.ToArray(); }
     }
 }

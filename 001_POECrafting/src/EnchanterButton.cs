@@ -1,8 +1,10 @@
+using System;
 using System.Reflection;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace POECrafting
 {
