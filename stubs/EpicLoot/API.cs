@@ -34,7 +34,16 @@ namespace EpicLoot
         public static bool ApplyMagicItemJson(ItemDrop.ItemData item, string json)
         {
             if (json == null) return false;
-            try { item.m_customData[Key] = JObject.Parse(json).ToString(Formatting.None); return true; }
+            // Stored as a whole magic item: fields the JSON leaves out take their defaults.
+            try
+            {
+                var magic = new JObject { ["Version"] = 3, ["Rarity"] = 0, ["Effects"] = new JArray(), ["AugmentedEffectIndex"] = -1,
+                    ["AugmentedEffectIndices"] = new JArray(), ["TemperedEffectIndices"] = new JArray(), ["SocketCount"] = 0,
+                    ["Sockets"] = new JArray(), ["IsUnidentified"] = false };
+                magic.Merge(JObject.Parse(json));
+                item.m_customData[Key] = magic.ToString(Formatting.None);
+                return true;
+            }
             catch (JsonException) { return false; }
         }
 
