@@ -10,7 +10,7 @@ namespace POECrafting.Core
     /// </summary>
     public static class EssenceRules
     {
-        private static readonly string[] Weapons = { "OneHandedWeapon", "TwoHandedWeapon", "TwoHandedWeaponLeft", "Bow", "Crossbow" };
+        internal static readonly string[] Weapons = { "OneHandedWeapon", "TwoHandedWeapon", "TwoHandedWeaponLeft", "Bow", "Crossbow" };
 
         private static readonly Dictionary<string, string> Labels = new Dictionary<string, string>
         {

@@ -11,7 +11,6 @@ namespace POECrafting.Core
     public static class NewEnchantments
     {
         private static readonly string[] Conversions = { "POEC_PhysicalAsFire", "POEC_PhysicalAsFrost", "POEC_PhysicalAsLightning" };
-        private static readonly string[] Weapons = { "OneHandedWeapon", "TwoHandedWeapon", "TwoHandedWeaponLeft", "Bow", "Crossbow" };
 
         // Type, display text and the value step per rarity: quality q rolls step·(q+1) to
         // step·(q+2), which stays within the bound EnchantRuntime applies to that effect.
@@ -67,7 +66,7 @@ namespace POECrafting.Core
 
         public static bool Allows(string type, string itemType, string skillType, bool physical, bool fire, bool poison, bool area)
         {
-            bool weapon = Weapons.Contains(itemType);
+            bool weapon = EssenceRules.Weapons.Contains(itemType);
             switch (type)
             {
                 case "POEC_PhysicalAsFire": case "POEC_PhysicalAsFrost": case "POEC_PhysicalAsLightning":
