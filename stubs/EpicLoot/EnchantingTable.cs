@@ -93,9 +93,8 @@ namespace EpicLoot_UnityLib
             foreach (var item in SelectedItems())
             {
                 if (API.GetMagicItemJson(item) != null || !API.CanBeMagicItem(item)) continue;
-                var magic = new JObject { ["Version"] = 2, ["Rarity"] = 0, ["Effects"] = new JArray(),
-                    ["AugmentedEffectIndices"] = new JArray(), ["TemperedEffectIndices"] = new JArray(),
-                    ["SocketCount"] = 0, ["Sockets"] = new JArray(), ["IsUnidentified"] = false };
+                // ApplyMagicItemJson fills in the fields left out here.
+                var magic = new JObject { ["Rarity"] = 0, ["Effects"] = new JArray() };
                 if (!(API.Roll(item, magic) is JObject effect)) continue;
                 ((JArray)magic["Effects"]).Add(effect);
                 API.ApplyMagicItemJson(item, magic.ToString());
