@@ -28,7 +28,7 @@ namespace POECrafting
         internal static string Name(Currency currency)
         {
             // Currencies not named here fall through to "Orb of " plus the enum name, e.g. "Orb of
-            // Alteration".
+            // Transmutation".
             return EssenceRules.IsSlot(currency) ? EssenceRules.Prefix(currency) + EssenceRules.Base(currency) + " Essence"
                 : IsEssence(currency) ? EssenceRules.Prefix(currency) + "Essence of " + EssenceRules.Base(currency)
                 : currency == Currency.Regal ? "Regal Orb" : currency == Currency.Exalted ? "Exalted Orb"
