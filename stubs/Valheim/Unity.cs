@@ -116,8 +116,6 @@ namespace UnityEngine
             get => parentTransform == null ? localPosition : parentTransform.position + localPosition;
             set => localPosition = parentTransform == null ? value : value - parentTransform.position;
         }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         // Keeps the world position, as Unity does.
         public void SetParent(Transform newParent)
         {
