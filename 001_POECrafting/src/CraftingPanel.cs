@@ -78,10 +78,10 @@ internal sealed class CraftingPanel
             }
         }
         // Table requests are deferred the same way and re-check distance at the moment of opening.
-        if (pendingTableOpen && !CorruptionGuard.NativeUiVisible())
+        if (pendingTableOpen && !InventoryGui.IsVisible() && !CorruptionGuard.NativeUiVisible())
         {
             pendingTableOpen = false;
-            if (player && !player.IsDead() && !player.InCutscene() && NearTable(player) && !InventoryGui.IsVisible()
+            if (player && !player.IsDead() && !player.InCutscene() && NearTable(player)
                     && Chat.instance?.HasFocus() != true && !Menu.IsVisible() && !global::Console.IsVisible())
                 Open();
         }

@@ -46,6 +46,13 @@ public class WindowTests : HostTest
         Assert.EndsWith("pressed button POE Crafting", Run("frame", "click POE Crafting"));
         Assert.False(EnchantingTableUI.IsVisible());
         Assert.Contains(AtTable, Run("frame", "screen"));
+        // With the inventory still shown, the request waits for it to close.
+        Run("key F8", "frame", "eltable", "frame");
+        InventoryGui.instance.Show();
+        Run("click POE Crafting", "frame");
+        Assert.DoesNotContain(AtTable, Run("screen"));
+        InventoryGui.instance.Hide();
+        Assert.Contains(AtTable, Run("frame", "screen"));
     }
 
     [Theory]
