@@ -1,12 +1,9 @@
 using System;
-using BepInEx.Configuration;
-using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using Newtonsoft.Json.Linq;
 using POECrafting.Core;
-using UnityEngine;
 
 namespace POECrafting
 {

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using HarmonyLib;
 using POECrafting.Core;
-using UnityEngine;
 
 namespace POECrafting
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using Newtonsoft.Json.Linq;
 using POECrafting.Core;

@@ -1,17 +1,10 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using BepInEx;
-using BepInEx.Bootstrap;
-using HarmonyLib;
-using Jotunn.Managers;
 using Newtonsoft.Json.Linq;
 using POECrafting.Core;
-using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace POECrafting;
 

@@ -41,12 +41,6 @@ namespace BepInEx
     }
 }
 
-namespace BepInEx.Bootstrap
-{
-    // The chain loader that starts plug-ins; here the host does that. Two plug-in files import this namespace.
-    public static class Chainloader { }
-}
-
 namespace BepInEx.Configuration
 {
     public class ConfigFile
