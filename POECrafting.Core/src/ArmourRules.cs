@@ -35,15 +35,15 @@ namespace POECrafting.Core
             if (!IsArmour(type))
                 return ArmourArchetype.Balanced;
 
-            bool By(string list) => list.Split(',').Select(p => p.Trim())
+            bool Listed(string list) => list.Split(',').Select(p => p.Trim())
                 .Any(p => p.Length > 0 && prefab.StartsWith(p, StringComparison.OrdinalIgnoreCase));
 
             // The first list that matches wins, so the check order decides any prefab that fits
             // more than one list. Entries are case-insensitive prefixes, and empty entries are
             // skipped.
-            if (By(magical)) return ArmourArchetype.Magical;
-            if (By(defensive)) return ArmourArchetype.Defensive;
-            if (By(agile)) return ArmourArchetype.Agile;
+            if (Listed(magical)) return ArmourArchetype.Magical;
+            if (Listed(defensive)) return ArmourArchetype.Defensive;
+            if (Listed(agile)) return ArmourArchetype.Agile;
             return ArmourArchetype.Balanced;
         }
 
@@ -104,19 +104,19 @@ namespace POECrafting.Core
                 // Movement speed is legs-only and the two speed effects
                 // exclude each other; each rarity tier gets a fixed integer
                 // range with increment 1.
-                var range = type == "ModifyMovementSpeed"
+                var minimums = type == "ModifyMovementSpeed"
                     ? new[] { 3, 5, 8, 12, 18, 24 } : new[] { 5, 8, 12, 18, 24, 28 };
                 // Both arrays are indexed by quality 0 to 5. For ModifyMovementSpeed at quality 2
                 // this gives MinValue 8 and MaxValue 12.
-                var length = type == "ModifyMovementSpeed"
+                var maximums = type == "ModifyMovementSpeed"
                     ? new[] { 5, 8, 12, 18, 24, 30 } : new[] { 8, 12, 18, 24, 28, 30 };
                 var values = new JObject();
                 for (var quality = 0; quality < 6; quality++)
                 {
                     values[CurrencyDropRules.QualityName(quality)] = new JObject
                     {
-                        ["MinValue"] = range[quality],
-                        ["MaxValue"] = length[quality],
+                        ["MinValue"] = minimums[quality],
+                        ["MaxValue"] = maximums[quality],
                         ["Increment"] = 1
                     };
                 }
@@ -136,14 +136,14 @@ namespace POECrafting.Core
             }
             else
             {
-                var typed = requirements["AllowedItemTypes"] as JArray;
+                var allowed = requirements["AllowedItemTypes"] as JArray;
                 // Only an existing, non-empty type list is widened to all four armour slots,
                 // without duplicates. An absent or empty list is left unchanged.
-                if (typed != null && typed.Count > 0)
+                if (allowed != null && allowed.Count > 0)
                 {
                     foreach (var part in new[] { "Helmet", "Chest", "Legs", "Shoulder" })
-                        if (!typed.Values<string>().Contains(part))
-                            typed.Add(part);
+                        if (!allowed.Values<string>().Contains(part))
+                            allowed.Add(part);
                 }
             }
             return definition;

@@ -114,8 +114,8 @@ namespace POECrafting.Core
                 || !string.IsNullOrEmpty((string)magic["TypeNameOverride"]))
                 return "Special and set items are protected.";
             // Magic items may hold 2 effects for these currencies, higher rarities 4.
-            int crafting = rarity == 0 ? 2 : 4;
-            if (effects.Count > crafting) return "This item already exceeds the currency crafting limit.";
+            int craftingLimit = rarity == 0 ? 2 : 4;
+            if (effects.Count > craftingLimit) return "This item already exceeds the currency crafting limit.";
             if (effects.Any(e => { var d = definition((string)e["EffectType"], rarity); return d == null || !d.Mutable; }))
                 return "This item has protected or unsupported effects.";
             switch (currency)

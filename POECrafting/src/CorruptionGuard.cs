@@ -15,9 +15,9 @@ internal sealed class CorruptionGuard
 {
     internal const string Key = "local.valheim.poecrafting.corrupted.v1";
     internal bool Ready { get; }
-    private static Type tableUi, element;
+    private static Type tableUi, listElement;
     private static FieldInfo consumed, crafted, availableItems, temperSelected, temperItem;
-    private static MethodInfo selected;
+    private static MethodInfo selectedItems;
     /// <summary>
     /// Only the presence of the key counts. The stored value is never read.
     /// </summary>
@@ -34,10 +34,10 @@ internal sealed class CorruptionGuard
         // Passing true to GetType makes lookups throw when a type is absent, as RequiredField and
         // RequiredMethod do for members.
         tableUi = asm.GetType("EpicLoot_UnityLib.EnchantingTableUI", true)!;
-        element = asm.GetType("EpicLoot_UnityLib.InventoryItemListElement", true)!;
+        listElement = asm.GetType("EpicLoot_UnityLib.InventoryItemListElement", true)!;
         availableItems = RequiredField(asm.GetType("EpicLoot_UnityLib.EnchantingTableUIPanelBase", true)!, "AvailableItems");
-        selected = availableItems.FieldType.GetMethods()
-            .Single(m => m.Name == "GetSelectedItems" && m.IsGenericMethodDefinition).MakeGenericMethod(element);
+        selectedItems = availableItems.FieldType.GetMethods()
+            .Single(m => m.Name == "GetSelectedItems" && m.IsGenericMethodDefinition).MakeGenericMethod(listElement);
         var temperType = asm.GetType("EpicLoot.TemperPanel", true)!;
         temperSelected = RequiredField(temperType, "selectedItemElement");
         temperItem = RequiredField(temperSelected.FieldType, "_item");
@@ -83,12 +83,12 @@ internal sealed class CorruptionGuard
         // items.
         try
         {
-            var selected = (IEnumerable)CorruptionGuard.selected.Invoke(availableItems.GetValue(__instance), null);
+            var selected = (IEnumerable)selectedItems.Invoke(availableItems.GetValue(__instance), null);
             foreach (var element in selected)
             {
                 // Each selected entry is a tuple whose Item1 is the list element holding the item.
                 var row = element.GetType().GetProperty("Item1").GetValue(element, null);
-                if (IsCorrupted((ItemDrop.ItemData)CorruptionGuard.element.GetField("Item").GetValue(row))) { Notify(); return false; }
+                if (IsCorrupted((ItemDrop.ItemData)listElement.GetField("Item").GetValue(row))) { Notify(); return false; }
             }
             return true;
         }
@@ -100,7 +100,7 @@ internal sealed class CorruptionGuard
         // Iterating backwards lets RemoveAt run without shifting entries that have not been
         // visited yet.
         for (int i = list.Count - 1; i >= 0; i--)
-            if (IsCorrupted((ItemDrop.ItemData)element.GetField("Item").GetValue(list[i]))) list.RemoveAt(i);
+            if (IsCorrupted((ItemDrop.ItemData)listElement.GetField("Item").GetValue(list[i]))) list.RemoveAt(i);
     }
     private static ItemDrop.ItemData TemperTarget(object panel)
     {

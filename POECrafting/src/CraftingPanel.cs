@@ -309,10 +309,10 @@ internal sealed class CraftingPanel
         if (GUI.Button(new Rect(window.width - 80, 27, 66, 24), "Close")) Close();
         // At 900×660: card 154, footer 88, list height 660−54−154−88−30 = 334, column width 430.
         float cardHeight = Math.Min(154, window.height * .24f), footerHeight = Math.Min(88, window.height * .25f);
-        float messageHeight = Math.Max(40, window.height - 54 - cardHeight - footerHeight - 30), width = (window.width - 40) / 2;
-        GUILayout.BeginArea(new Rect(14, 54, width, messageHeight));
+        float listHeight = Math.Max(40, window.height - 54 - cardHeight - footerHeight - 30), width = (window.width - 40) / 2;
+        GUILayout.BeginArea(new Rect(14, 54, width, listHeight));
         GUILayout.Label("Select an item · unequipped equipment");
-        SetHoverViewport(width, messageHeight); itemScroll = GUILayout.BeginScrollView(itemScroll);
+        SetHoverViewport(width, listHeight); itemScroll = GUILayout.BeginScrollView(itemScroll);
         bool refresh = false;
         foreach (ItemDrop.ItemData item in equipment)
         {
@@ -330,9 +330,9 @@ internal sealed class CraftingPanel
             if (DrawRow(row, item.GetIcon(), name, quality, "", tooltip, RarityColor(rarity), selected, false))
             { target = item; detailScroll = Vector2.zero; refresh = true; }
         }
-        GUILayout.EndScrollView(); GUILayout.EndArea(); GUILayout.BeginArea(new Rect(26 + width, 54, width, messageHeight));
+        GUILayout.EndScrollView(); GUILayout.EndArea(); GUILayout.BeginArea(new Rect(26 + width, 54, width, listHeight));
         GUILayout.Label(currencySelected ? "Currency selected · hover for its effect" : "Select a currency · hover for its effect");
-        SetHoverViewport(width, messageHeight); currencyScroll = GUILayout.BeginScrollView(currencyScroll);
+        SetHoverViewport(width, listHeight); currencyScroll = GUILayout.BeginScrollView(currencyScroll);
         foreach (Currency choice in MenuOrder)
         {
             if (choice == Currency.Transmutation) GUILayout.Label("Orbs", smallLabel);
@@ -361,7 +361,7 @@ internal sealed class CraftingPanel
             { currency = choice; currencySelected = true; refresh = true; }
         }
         GUILayout.EndScrollView(); GUILayout.EndArea(); if (refresh) RefreshUi(player, true);
-        float cardY = 64 + messageHeight;
+        float cardY = 64 + listHeight;
         GUILayout.BeginArea(new Rect(14, cardY, width, cardHeight), cardStyle);
         if (target != null)
         { GUILayout.BeginHorizontal(); DrawIcon(GUILayoutUtility.GetRect(38, 38, GUILayout.Width(38)), target.GetIcon());
@@ -585,7 +585,7 @@ internal sealed class CraftingPanel
     {
         bool changed = false;
         ItemDrop.ItemData original = null;
-        ItemDrop.ItemData clone = null;
+        ItemDrop.ItemData refund = null;
         Inventory inventory = player.GetInventory();
         try
         {
@@ -609,8 +609,8 @@ internal sealed class CraftingPanel
             // Snapshots are taken before removal. The original restores the item, and a
             // single-count copy of the stack becomes the refund.
             original = baseItem.Clone();
-            clone = stack.Clone();
-            clone.m_stack = 1;
+            refund = stack.Clone();
+            refund.m_stack = 1;
             if (!inventory.RemoveItem(stack, 1))
                 throw new InvalidOperationException("The currency could not be consumed.");
             // From here on, any exception triggers the rollback in the catch block.
@@ -628,7 +628,7 @@ internal sealed class CraftingPanel
         }
         catch (Exception exc)
         {
-            if (changed && original != null && clone != null)
+            if (changed && original != null && refund != null)
             {
                 // Removes the possibly modified target, then re-adds the clone at its old grid
                 // position. The target is cleared because that reference no longer lives in the
@@ -642,7 +642,7 @@ internal sealed class CraftingPanel
                 else plugin.LogError("Craft rollback could not find the target item. Preserve this log and the character backup.");
                 // The refund is added after the item is restored, into any free slot. It is only
                 // logged if the inventory refuses it.
-                if (!inventory.AddItem(clone)) plugin.LogError("Could not refund currency: " + clone.m_shared.m_name);
+                if (!inventory.AddItem(refund)) plugin.LogError("Could not refund currency: " + refund.m_shared.m_name);
             }
             plugin.LogError("Currency craft failed: " + exc);
             message = "Craft cancelled: " + exc.Message;

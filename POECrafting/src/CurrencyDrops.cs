@@ -40,8 +40,8 @@ namespace POECrafting
                 + (EssenceRules.Base(currency) == Currency.Caster ? " Caster essences only drop in Mistlands, Ashlands and Deep North." : ""), new AcceptableValueRange<float>(0f, 100f), new ConfigurationManagerAttributes { IsAdminOnly = true }));
             // throwOnError true makes a missing Epic Loot fail construction instead of leaving the
             // drops unpatched.
-            Type helper = Type.GetType("EpicLoot.LootRoller, EpicLoot", true);
-            spawn = helper.GetMethod("SpawnLootForDrop", BindingFlags.Static | BindingFlags.Public);
+            Type roller = Type.GetType("EpicLoot.LootRoller, EpicLoot", true);
+            spawn = roller.GetMethod("SpawnLootForDrop", BindingFlags.Static | BindingFlags.Public);
             Type drops = Type.GetType("EpicLoot.EpicLootDropsHelper, EpicLoot", true);
             harmony.Patch(drops.GetMethod("DropItems", BindingFlags.Static | BindingFlags.Public),
                 prefix: new HarmonyMethod(typeof(CurrencyDrops), nameof(BeforeDropItems)));

@@ -118,15 +118,15 @@ internal static class EnchantRuntime
 
     private static Dictionary<string, float> Values(ItemDrop.ItemData weapon)
     {
-        Dictionary<string, float> r = new Dictionary<string, float>();
-        var m = Plugin.Instance.Bridge.Read(weapon);
+        Dictionary<string, float> values = new Dictionary<string, float>();
+        var magic = Plugin.Instance.Bridge.Read(weapon);
         // An unidentified item yields an empty map, so none of its effects apply until it is
         // identified.
-        if (m == null || (bool?)m["IsUnidentified"] == true) return r;
-        foreach (var v in (m["Effects"] as JArray ?? new JArray()).OfType<JObject>())
+        if (magic == null || (bool?)magic["IsUnidentified"] == true) return values;
+        foreach (var v in (magic["Effects"] as JArray ?? new JArray()).OfType<JObject>())
             if ((string)v["EffectType"] is { } t && NewEnchantments.Types.Contains(t))
-                r[t] = NewEnchantments.Bounded((float?)v["EffectValue"] ?? 0f, 100f);
-        return r;
+                values[t] = NewEnchantments.Bounded((float?)v["EffectValue"] ?? 0f, 100f);
+        return values;
     }
 
     private static void AttackPostfix(Character ___m_character,

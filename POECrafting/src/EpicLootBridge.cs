@@ -93,17 +93,17 @@ internal sealed class EpicLootBridge
         var shared = item.m_shared;
         // Duplicates are removed, local eligibility rules filter the types, and types without a
         // definition are dropped.
-        var actual = types.Distinct().Where(t => EffectEligibility.Allows(t,
+        var definitions = types.Distinct().Where(t => EffectEligibility.Allows(t,
             shared.m_itemType.ToString(), shared.m_skillType.ToString(),
             shared.m_timedBlockBonus > 1f, shared.m_damages.m_chop > 0f))
             .Select(t => Definition(t, rarity)).Where(d => d != null).Cast<EffectDefinition>().ToList();
         var archetype = ArmourType(item);
         // Weights are scaled by the armour archetype after filtering, using the configured armour
         // weight.
-        foreach (var effect in actual)
+        foreach (var effect in definitions)
             effect.Weight *= ArmourRules.Weight(effect.Type, archetype,
                 Plugin.Instance.ArmourWeight.Value);
-        return actual;
+        return definitions;
     }
     internal ArmourArchetype ArmourType(ItemDrop.ItemData item)
         => ArmourRules.Classify(item.m_dropPrefab ? item.m_dropPrefab.name : "",
