@@ -33,20 +33,20 @@ internal sealed class CorruptionGuard
         var asm = bridge.ApiType.Assembly;
         // Passing true to GetType makes lookups throw when a type is absent, as RequiredField and
         // RequiredMethod do for members.
-        tableUi = asm.GetType("EpicLoot_UnityLib.EnchantingTableUI", true)!;
-        listElement = asm.GetType("EpicLoot_UnityLib.InventoryItemListElement", true)!;
-        availableItems = RequiredField(asm.GetType("EpicLoot_UnityLib.EnchantingTableUIPanelBase", true)!, "AvailableItems");
+        tableUi = asm.GetType("EpicLoot_UnityLib.EnchantingTableUI", true);
+        listElement = asm.GetType("EpicLoot_UnityLib.InventoryItemListElement", true);
+        availableItems = RequiredField(asm.GetType("EpicLoot_UnityLib.EnchantingTableUIPanelBase", true), "AvailableItems");
         selectedItems = availableItems.FieldType.GetMethods()
             .Single(m => m.Name == "GetSelectedItems" && m.IsGenericMethodDefinition).MakeGenericMethod(listElement);
-        var temperType = asm.GetType("EpicLoot.TemperPanel", true)!;
+        var temperType = asm.GetType("EpicLoot.TemperPanel", true);
         temperSelected = RequiredField(temperType, "selectedItemElement");
         temperItem = RequiredField(temperSelected.FieldType, "_item");
-        var transfer = asm.GetType("EpicLoot.Crafting.TransferMagicalEffects", true)!;
+        var transfer = asm.GetType("EpicLoot.Crafting.TransferMagicalEffects", true);
         consumed = RequiredField(transfer, "ConsumedMagicItems");
         crafted = RequiredField(transfer, "CraftedItem");
-        var uiType = asm.GetType("EpicLoot.CraftingV2.EnchantingUIController", true)!;
+        var uiType = asm.GetType("EpicLoot.CraftingV2.EnchantingUIController", true);
         var panelActions = new[] { "EnchantUI", "AugmentUI", "RuneUI", "DisenchantUI" }
-            .Select(n => RequiredMethod(asm.GetType("EpicLoot_UnityLib." + n, true)!, "DoMainAction")).ToArray();
+            .Select(n => RequiredMethod(asm.GetType("EpicLoot_UnityLib." + n, true), "DoMainAction")).ToArray();
         var selectors = new[] { "GetEnchantableItems", "GetAugmentableItems", "GetRuneModifyableItems", "GetDisenchantItems" }
             .Select(n => RequiredMethod(uiType, n)).ToArray();
         var temper = new[] { "OnStartTemper", "OnTemper" }.Select(n => RequiredMethod(temperType, n)).ToArray();

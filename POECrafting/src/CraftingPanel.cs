@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using POECrafting.Core;
 using Jotunn.Managers;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 namespace POECrafting;
@@ -53,7 +54,7 @@ internal sealed class CraftingPanel
     private GUIStyle rightLabel;
     private GUIStyle smallLabel;
     private GUIStyle cardStyle;
-    private Newtonsoft.Json.Linq.JObject selectedMagic;
+    private JObject selectedMagic;
     private float refreshAt;
     private Vector2 tooltipMouse;
     private Rect hoverViewport;
@@ -214,8 +215,7 @@ internal sealed class CraftingPanel
         {
             EnsureSkin();
             GUI.skin = skin;
-            Color white = Color.white;
-            GUI.backgroundColor = GUI.contentColor = GUI.color = white;
+            GUI.backgroundColor = GUI.contentColor = GUI.color = Color.white;
             GUI.enabled = true;
             // The window id must not collide with any other GUI.Window id in the game.
             window = GUI.Window(738251, window, DrawWindow, requiresTable
@@ -508,10 +508,10 @@ internal sealed class CraftingPanel
             else
             {
                 int rarity = (int)selectedMagic["Rarity"];
-                var effects = (Newtonsoft.Json.Linq.JArray)selectedMagic["Effects"];
+                var effects = (JArray)selectedMagic["Effects"];
                 selectedSummary = $"{CurrencyDropRules.QualityName(rarity)} · {effects.Count}/{plugin.Bridge.MaximumEffects(rarity)} effects · {(int?)selectedMagic["SocketCount"] ?? 0}/3 shard slots";
                 selectedDetails = effects.Count == 0 ? "No enchantment effects." :
-                    string.Join("\n", effects.OfType<Newtonsoft.Json.Linq.JObject>().Select(e => "• " + plugin.Bridge.EffectText(e, selectedMagic)));
+                    string.Join("\n", effects.OfType<JObject>().Select(e => "• " + plugin.Bridge.EffectText(e, selectedMagic)));
                 if (CorruptionGuard.IsCorrupted(target)) selectedDetails += "\n<color=#e8b85c>Corrupted · enchantments locked</color>";
             }
             if (target != null && ArmourRules.IsArmour(target.m_shared.m_itemType.ToString()))
@@ -560,7 +560,7 @@ internal sealed class CraftingPanel
             return "Experimental Vaal crafting is disabled. See the project playtest guide.";
         if (EssenceRules.IsSlot(selected) && SlotEffect(selected, target) == null)
             return "This essence does not suit this equipment.";
-        Newtonsoft.Json.Linq.JObject magic = plugin.Bridge.Read(target);
+        JObject magic = plugin.Bridge.Read(target);
         if (selected == Currency.Alchemy && magic != null && CraftingEngine.HasHistory(magic))
             return "Alchemy requires a base without augment or temper history.";
         string blocked = plugin.Bridge.Engine(target, random)
@@ -598,7 +598,7 @@ internal sealed class CraftingPanel
             if (plugin.Bridge.Json(target) != confirmationJson)
                 throw new InvalidOperationException("The item changed after confirmation. Select it again.");
             ItemDrop.ItemData baseItem = target;
-            Newtonsoft.Json.Linq.JObject before = plugin.Bridge.Read(baseItem);
+            JObject before = plugin.Bridge.Read(baseItem);
             // The result is prepared and described before anything is mutated, so a throw here
             // costs nothing.
             CraftResult prepared = plugin.Bridge.Engine(baseItem, random)

@@ -106,8 +106,7 @@ namespace POECrafting
                         UnityEngine.Random.Range(0, int.MaxValue) / (double)int.MaxValue)) continue;
                     // The spawned object is appended so DropItems handles it along with the rest
                     // of the batch.
-                    GameObject dropped = (GameObject)drops.spawn.Invoke(null, new object[] { prefab, centerPos, true });
-                    loot.Add(dropped);
+                    loot.Add((GameObject)drops.spawn.Invoke(null, new object[] { prefab, centerPos, true }));
                 }
             }
             catch (Exception error)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
@@ -129,7 +130,7 @@ namespace POECrafting
             // 3. Example: Chaos needs 3 dust, 3 essence and 2 Obsidian.
             int amount = currency == Currency.Divine || currency == Currency.Vaal
                 || currency == Currency.PerfectExalted || EssenceRules.Tier(currency) == 2 ? 10 : 3;
-            System.Collections.Generic.List<RequirementConfig> requirements = new System.Collections.Generic.List<RequirementConfig>{
+            List<RequirementConfig> requirements = new List<RequirementConfig>{
                 new RequirementConfig(dust, amount, 0, true), new RequirementConfig(essence, amount, 0, true) };
             // Keyed on the base, so every tier of an essence shares the same extra material. A
             // base with no case needs only dust and essence.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using Newtonsoft.Json.Linq;
 using POECrafting.Core;
@@ -16,22 +17,17 @@ internal static class EnchantRuntime
 {
     private sealed class Stamp { }
     // One hit may call this twice; preserve the first accurate baseline.
-    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<HitData, Stamp>
-        Modified = new System.Runtime.CompilerServices.ConditionalWeakTable<HitData, Stamp>();
+    private static readonly ConditionalWeakTable<HitData, Stamp> Modified = new ConditionalWeakTable<HitData, Stamp>();
     // One projectile is Setup-called on the server and every client.
-    private static readonly
-        System.Runtime.CompilerServices.ConditionalWeakTable<Projectile, Stamp>
-        Expanded = new System.Runtime.CompilerServices.ConditionalWeakTable<Projectile, Stamp>();
-    // These querying item-specific magic values every 60 Hz ailment
+    private static readonly ConditionalWeakTable<Projectile, Stamp> Expanded = new ConditionalWeakTable<Projectile, Stamp>();
+    // Querying item-specific magic values on every 60 Hz ailment
     // tick would create unnecessary GC pressure.
     private sealed class ProtectionCache
     {
         internal float Next, Value;
     }
-    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable
-        <Player, ProtectionCache> Protection =
-            new System.Runtime.CompilerServices.ConditionalWeakTable
-                <Player, ProtectionCache>();
+    private static readonly ConditionalWeakTable<Player, ProtectionCache> Protection =
+        new ConditionalWeakTable<Player, ProtectionCache>();
     /// <summary>
     /// The same key names the eligibility callback and is handed to every definition, so the two
     /// must stay identical.

@@ -96,7 +96,7 @@ internal sealed class EpicLootBridge
         var definitions = types.Distinct().Where(t => EffectEligibility.Allows(t,
             shared.m_itemType.ToString(), shared.m_skillType.ToString(),
             shared.m_timedBlockBonus > 1f, shared.m_damages.m_chop > 0f))
-            .Select(t => Definition(t, rarity)).Where(d => d != null).Cast<EffectDefinition>().ToList();
+            .Select(t => Definition(t, rarity)).Where(d => d != null).ToList();
         var archetype = ArmourType(item);
         // Weights are scaled by the armour archetype after filtering, using the configured armour
         // weight.
