@@ -11,7 +11,6 @@ namespace POECrafting
     internal static class CurrencyItems
     {
         internal static string Prefab(Currency currency) { return "POEC_" + currency; }
-        private static bool IsEssence(Currency currency) { return EssenceRules.IsEssence(currency); }
         /// <summary>
         /// 5 is the length of "POEC_". IsDefined rejects numeric names outside the enum. Legacy
         /// names match their canonical currency.
@@ -28,7 +27,7 @@ namespace POECrafting
             // Currencies not named here fall through to "Orb of " plus the enum name, e.g. "Orb of
             // Transmutation".
             return EssenceRules.IsSlot(currency) ? EssenceRules.Prefix(currency) + EssenceRules.Base(currency) + " Essence"
-                : IsEssence(currency) ? EssenceRules.Prefix(currency) + "Essence of " + EssenceRules.Base(currency)
+                : EssenceRules.IsEssence(currency) ? EssenceRules.Prefix(currency) + "Essence of " + EssenceRules.Base(currency)
                 : currency == Currency.Regal ? "Regal Orb" : currency == Currency.Exalted ? "Exalted Orb"
                 : currency == Currency.Chaos ? "Chaos Orb" : currency == Currency.Divine ? "Divine Orb"
                 : currency == Currency.Vaal ? "Vaal Orb" : currency == Currency.GemcuttersPrism ? "Gemcutter's Prism"
@@ -89,8 +88,8 @@ namespace POECrafting
         {
             foreach (Currency currency in Enum.GetValues(typeof(Currency)))
             {
-                // The first two enum values (0 and 1) are crafted at the workbench; all others at
-                // the forge.
+                // The first two currencies, up to Alchemy, are crafted at the workbench; all others
+                // at the forge.
                 ItemConfig config = new ItemConfig
                 {
                     Name = Name(currency),
@@ -100,13 +99,13 @@ namespace POECrafting
                     Weight = 0f,
                     Enabled = recipes && EssenceRules.IsActive(currency),
                     Amount = 1,
-                    CraftingStation = (int)currency <= 1 ? "piece_workbench" : "forge",
+                    CraftingStation = currency <= Currency.Alchemy ? "piece_workbench" : "forge",
                     MinStationLevel = 1,
                     Requirements = Requirements(currency),
                     Icon = CurrencyIcons.Load(currency)
                 };
                 CustomItem item = new CustomItem(Prefab(currency),
-                    IsEssence(currency) || currency == Currency.GemcuttersPrism ? "Crystal" : "AmberPearl", config);
+                    EssenceRules.IsEssence(currency) || currency == Currency.GemcuttersPrism ? "Crystal" : "AmberPearl", config);
                 item.ItemPrefab.AddComponent<CurrencyGlow>().Currency = currency;
                 ItemDrop.ItemData itemData = item.ItemPrefab.GetComponent<ItemDrop>().m_itemData;
                 // A per-currency ammo type, also passed into the sacrifice definition sent to Epic
